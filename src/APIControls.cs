@@ -1,0 +1,1004 @@
+namespace Software_Spot_Monitor
+{
+    using System;
+    using System.Diagnostics;
+    using System.Drawing;
+    using System.Drawing.Imaging;
+    using System.IO;
+    using System.Runtime.InteropServices;
+    using System.Threading;
+    using System.Windows.Forms;
+    using OpnDvrLib;
+    using Software_Spot_Monitor.Video;
+
+    /// <summary>
+    /// Owns the recorder connection, the decoder and up to three display windows. A background
+    /// thread keeps the link alive, and the live callback feeds decoded frames to every enabled
+    /// display that shows the camera.
+    /// </summary>
+    internal class APIControls
+    {
+        private Thread DVRConnection;
+        private VideoDisplay primaryDisplay;
+        private VideoDisplay secondaryDisplay;
+        private VideoDisplay tertiaryDisplay;
+        private int liveMask;
+        private int liveMaskEx;
+        private EventLog Log;
+        /// <summary>
+        /// Shared between the UI thread, the connection thread and the native live callback. The
+        /// flags in it are plain fields and carry no locking.
+        /// </summary>
+        private OpnApiData apiData = new OpnApiData();
+        private bool bOSDName = true;
+        /// <summary>
+        /// Still images and video files named in sequence panes are looked up under this folder by
+        /// bare file name.
+        /// </summary>
+        private string filePath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\SoftwareSpotMonitor\Files";
+
+        public APIControls(EventLog logSource)
+        {
+            this.Log = logSource;
+        }
+
+        /// <summary>
+        /// Teardown order matters. The link is dropped and the library freed before the callback
+        /// delegate's GCHandle is released, so native code cannot call into a collected delegate.
+        /// Each display's sequence flag is cleared so its sequence thread leaves its loop.
+        /// </summary>
+        public void Dispose()
+        {
+            try
+            {
+                // Disconnect clears bConnect, which ends the loop in ConnectionThread.
+                this.Disconnect();
+                OpnDvrAPI.DVRFreeLibrary();
+                if (this.apiData.gcHandle.IsAllocated)
+                {
+                    // This handle keeps the live callback delegate reachable. Freeing it while
+                    // native code still holds the function pointer would leave the pointer
+                    // dangling.
+                    this.apiData.gcHandle.Free();
+                }
+                if (this.primaryDisplay != null)
+                {
+                    this.primaryDisplay.config.seqEnabled = false;
+                    this.primaryDisplay.drawArea.Dispose();
+                }
+                if (this.secondaryDisplay != null)
+                {
+                    this.secondaryDisplay.config.seqEnabled = false;
+                    this.secondaryDisplay.form.Close();
+                    this.secondaryDisplay = null;
+                }
+                if (this.tertiaryDisplay != null)
+                {
+                    this.tertiaryDisplay.config.seqEnabled = false;
+                    this.tertiaryDisplay.drawArea.Dispose();
+                }
+                this.Log.Close();
+            }
+            catch (Exception exception)
+            {
+                // Any failure during shutdown is only shown to the user. Steps after the failing
+                // one are skipped.
+                MessageBox.Show(exception.Message);
+            }
+        }
+
+        public void logging(string message, EventLogEntryType type)
+        {
+            this.Log.WriteEntry(message, type);
+        }
+
+        /// <summary>
+        /// Only stores the settings and starts the connection thread. The result of the connect
+        /// arrives later through isConnected and the event log. Each call starts a new thread.
+        /// </summary>
+        public void Connect(string sIPAddress, int iPort, string sUsername, string sPassword)
+        {
+            this.apiData.IPAddress = sIPAddress;
+            this.apiData.Port = iPort;
+            this.apiData.Username = sUsername;
+            this.apiData.Password = sPassword;
+            // bConnect keeps the thread looping. isConnected false makes the first pass perform
+            // the connect.
+            this.apiData.isConnected = false;
+            this.apiData.bConnect = true;
+            this.DVRConnection = new Thread(new ThreadStart(this.ConnectionThread));
+            this.DVRConnection.Start();
+        }
+
+        /// <summary>
+        /// Does nothing when no connection handle exists. The return value is always true.
+        /// </summary>
+        public bool Disconnect()
+        {
+            if (this.apiData.DvrHandle != 0)
+            {
+                this.apiData.bConnect = false;
+                this.apiData.isConnected = false;
+                // Gives the connection thread's 250 ms loop time to notice bConnect being false
+                // before the handle is torn down underneath it.
+                Thread.Sleep(250);
+                OpnDvrAPI.DVRStopLive(this.apiData.DvrHandle);
+                OpnDvrAPI.DVRDisconnectSite(this.apiData.DvrHandle);
+                OpnDvrAPI.DVRCloseConnection(this.apiData.DvrHandle);
+                if (this.apiData.hDecoder != 0)
+                {
+                    OpnDvrDecAPI.DVRDecoderClose(this.apiData.hDecoder);
+                    this.apiData.hDecoder = 0;
+                }
+                // Reset last, so a later Connect opens a fresh connection handle.
+                this.apiData.DvrHandle = 0;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Returns true when a connect is pending or has just been started. It only restarts the
+        /// link when a live connection's settings differ. An unconnected state returns true without
+        /// connecting.
+        /// </summary>
+        public bool IsNewDVRConnection(string sIPAddress, int iPort, string sUsername, string sPassword)
+        {
+            if (!this.apiData.isConnected)
+            {
+                return true;
+            }
+            if (((this.apiData.IPAddress != sIPAddress) || (this.apiData.Port != iPort)) || ((this.apiData.Username != sUsername) || (this.apiData.Password != sPassword)))
+            {
+                this.Disconnect();
+                // Pause between teardown and a new connect so the old thread can finish its own
+                // cleanup.
+                Thread.Sleep(250);
+                this.Connect(sIPAddress, iPort, sUsername, sPassword);
+                return true;
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Runs until bConnect goes false. While isConnected is false it retries the full connect
+        /// sequence, waiting about 5.25 s between failed attempts (5000 + 250 ms). Once connected
+        /// it idles in 250 ms steps.
+        /// </summary>
+        private void ConnectionThread()
+        {
+            OpnDvrAPI.DVRResult dvresult;
+            OpnDvrAPI.LiveCallBackDelegate method = null;
+            IntPtr ptr;
+            int num;
+            // Initialised here, on this thread, and freed in Dispose.
+            OpnDvrAPI.DVRInitLibrary(false);
+            while (this.apiData.bConnect)
+            {
+                try
+                {
+                    if (!this.apiData.isConnected)
+                    {
+                        // An existing handle is kept from an earlier pass. It is only reopened
+                        // after a failure has reset it to 0.
+                        if (this.apiData.DvrHandle == 0)
+                        {
+                            this.apiData.DvrHandle = OpnDvrAPI.DVROpenConnection2(0);
+                            if (this.apiData.DvrHandle == 0)
+                            {
+                                throw new Exception("Failed to initiate connection.");
+                            }
+                        }
+                        dvresult = OpnDvrAPI.DVRConnectSite(this.apiData.DvrHandle,
+                                                            this.apiData.IPAddress,
+                                                            this.apiData.Port,
+                                                            this.apiData.Username,
+                                                            this.apiData.Password,
+                                                            0x1f40);
+                        if (dvresult != OpnDvrAPI.DVRResult.DERR_SUCCESS)
+                        {
+                            // The handle is closed and zeroed on every failed connect, so the next
+                            // retry opens a new one.
+                            OpnDvrAPI.DVRCloseConnection(this.apiData.DvrHandle);
+                            this.apiData.DvrHandle = 0;
+                            // Result codes 5 and 6 are both reported as bad credentials, and 8 and
+                            // 10 as socket errors. Any other code falls through to the generic
+                            // message.
+                            switch (((int)dvresult))
+                            {
+                                case 5:
+                                    throw new Exception("Unable to connect to recorder, username or password is incorrect.");
+
+                                case 6:
+                                    throw new Exception("Unable to connect to recorder, username or password is incorrect.");
+
+                                case 10:
+                                    throw new Exception("Unable to connect to recorder, socket error.");
+
+                                case 8:
+                                    throw new Exception("Unable to connect to recorder, socket error.");
+                            }
+                            throw new Exception("Unable to connect to recorder.");
+                        }
+                        this.logging("Connected Succesfully", EventLogEntryType.Information);
+                        // A delegate pinned by an earlier connection is released before a new one
+                        // is pinned below.
+                        if (this.apiData.gcHandle.IsAllocated)
+                        {
+                            this.apiData.gcHandle.Free();
+                        }
+                        // Set before the site-info call. If that call throws, the catch block sets
+                        // it back to false.
+                        this.apiData.isConnected = true;
+                        // The native structure needs cbSize set to the managed marshalled size
+                        // before the call.
+                        this.apiData.DvrSiteInfo.cbSize = Marshal.SizeOf(typeof(OpnDvrAPI.DVRSiteInfo));
+                        dvresult = OpnDvrAPI.DVRGetSiteInfo(this.apiData.DvrHandle, ref this.apiData.DvrSiteInfo);
+                        if (dvresult != OpnDvrAPI.DVRResult.DERR_SUCCESS)
+                        {
+                            OpnDvrAPI.DVRCloseConnection(this.apiData.DvrHandle);
+                            this.apiData.DvrHandle = 0;
+                            throw new Exception("Unable to retrieve site info");
+                        }
+                        // Sized from the camera count. The callback indexes it as camera number -
+                        // 1.
+                        this.apiData.DvrCameraInfo = new OpnDvrAPI.DVRCameraInfo[this.apiData.DvrSiteInfo.nCameraCount];
+                        if (this.apiData.hDecoder != 0)
+                        {
+                            OpnDvrDecAPI.DVRDecoderClose(this.apiData.hDecoder);
+                        }
+                        // A fresh decoder is opened per connection, so the formats set below apply
+                        // to the current camera list.
+                        this.apiData.hDecoder = OpnDvrDecAPI.DVRDecoderOpen();
+                        num = 0;
+                        while (num < this.apiData.DvrSiteInfo.nCameraCount)
+                        {
+                            this.apiData.DvrCameraInfo[num] = new OpnDvrAPI.DVRCameraInfo();
+                            this.apiData.DvrCameraInfo[num].cbSize = Marshal.SizeOf((object)this.apiData.DvrCameraInfo[num]);
+                            // Cameras are numbered from 1 on the recorder side and from 0 in the
+                            // array.
+                            OpnDvrAPI.DVRGetCameraInfo(
+                                this.apiData.DvrHandle,
+                                num + 1,
+                                ref this.apiData.DvrCameraInfo[num]);
+                            // The format code is passed per camera number. Decoded output is
+                            // flipped top to bottom.
+                            OpnDvrDecAPI.DVRDecoderSetFormat(this.apiData.hDecoder, num + 1, 0x32424752, OpnDvrDecAPI.FlipMode.TOP_BOTTOM_FLIP);
+                            num++;
+                        }
+                        OpnDvrAPI.DVRSetCallbackFlag(this.apiData.DvrHandle, 1);
+                        method = new OpnDvrAPI.LiveCallBackDelegate(this.LiveCallbackEx);
+                        // The delegate is held by a GCHandle so the native library's function
+                        // pointer stays valid. It is released on reconnect or in Dispose.
+                        this.apiData.gcHandle = GCHandle.Alloc(method);
+                        ptr = Marshal.GetFunctionPointerForDelegate(method);
+                        // The function pointer is passed as 32 bits, which limits this call to a
+                        // 32-bit process.
+                        dvresult = OpnDvrAPI.DVRStartLiveEx(this.apiData.DvrHandle, ptr.ToInt32(), 0, OpnDvrAPI.DVRVideoDataType.DV_SV_FRAME);
+                        // Mask 0 covers cameras 1 to 32, one bit each. Mask 1 covers cameras 33 to
+                        // 64 and is only sent when the site reports more than 32 cameras. Both are
+                        // built in createDisplay and updateDisplay.
+                        OpnDvrAPI.DVRSetLiveMaskEx(this.apiData.DvrHandle, 0, liveMask);
+                        if (this.apiData.DvrSiteInfo.nCameraCount > 0x20)
+                        {
+                            OpnDvrAPI.DVRSetLiveMaskEx(this.apiData.DvrHandle, 1, liveMaskEx);
+                        }
+                    }
+                }
+                catch (Exception exception)
+                {
+                    // Every failure, including bad credentials, is logged and retried on the next
+                    // pass after the delay.
+                    this.logging(exception.Message, EventLogEntryType.Error);
+                    this.apiData.isConnected = false;
+                }
+                if (!this.apiData.bConnect)
+                {
+                    break;
+                }
+                if (!this.apiData.isConnected)
+                {
+                    Thread.Sleep(0x1388);
+                }
+                Thread.Sleep(250);
+            }
+            // Final cleanup when the loop ends. Disconnect may have zeroed the handle already, in
+            // which case this is skipped.
+            if (this.apiData.DvrHandle != 0)
+            {
+                OpnDvrAPI.DVRStopLive(this.apiData.DvrHandle);
+                OpnDvrAPI.DVRDisconnectSite(this.apiData.DvrHandle);
+                OpnDvrAPI.DVRCloseConnection(this.apiData.DvrHandle);
+                this.apiData.DvrHandle = 0;
+            }
+        }
+
+        /// <summary>
+        /// Called from the native library. Param1 from 1 to the camera count means a frame for that
+        /// camera, with Param2 pointing to a DVRCaptureData. Other Param1 values are status events
+        /// read from the low 16 bits. All exceptions are swallowed so nothing propagates back into
+        /// native code.
+        /// </summary>
+        public void LiveCallbackEx(int hndDVR, uint Param1, uint Param2, uint CallbackInstance)
+        {
+            try
+            {
+                // Frames are decoded only when at least one display lists this camera, so unused
+                // cameras cost no decode time.
+                if ((Param1 > 0) && ((long)Param1 <= (long)this.apiData.DvrSiteInfo.nCameraCount))
+                {
+                    bool flag = false;
+                    if (this.primaryDisplay != null)
+                    {
+                        foreach (string str in this.primaryDisplay.camerasToDecode)
+                        {
+                            if (str == Param1.ToString())
+                            {
+                                flag = true;
+                            }
+                        }
+                    }
+                    if (this.secondaryDisplay != null)
+                    {
+                        foreach (string str2 in this.secondaryDisplay.camerasToDecode)
+                        {
+                            if (str2 == Param1.ToString())
+                            {
+                                flag = true;
+                            }
+                        }
+                    }
+                    if (this.tertiaryDisplay != null)
+                    {
+                        foreach (string str3 in this.tertiaryDisplay.camerasToDecode)
+                        {
+                            if (str3 == Param1.ToString())
+                            {
+                                flag = true;
+                            }
+                        }
+                    }
+                    if (flag)
+                    {
+                        BufferData data = new BufferData();
+                        OpnDvrAPI.DVRCaptureData structure = (OpnDvrAPI.DVRCaptureData)Marshal.PtrToStructure((IntPtr)((long)Param2), typeof(OpnDvrAPI.DVRCaptureData));
+                        int num = (int)Param1;
+                        DateTime now = DateTime.Now;
+                        uint pFormat = 0;
+                        byte[] src = null;
+                        uint num3 = 0;
+                        // Push, prepare, pop: the decoded size comes from prepare and sizes the
+                        // buffer that pop fills. When pop fails, the frame is dropped.
+                        if (OpnDvrDecAPI.DVRDecoderPush(this.apiData.hDecoder, num, structure.lpEncFrameData, structure.dwEncFrameSize) == OpnDvrDecAPI.DECResult.DRC_SUCCESS)
+                        {
+                            OpnDvrDecAPI.DVRDecoderPrepareInfo info = new OpnDvrDecAPI.DVRDecoderPrepareInfo();
+                            if (OpnDvrDecAPI.DVRDecoderPrepare(this.apiData.hDecoder, ref info) == OpnDvrDecAPI.DECResult.DRC_SUCCESS)
+                            {
+                                src = new byte[info.dwDecodeSize];
+                                if (OpnDvrDecAPI.DVRDecoderPop(this.apiData.hDecoder, src, ref pFormat) != OpnDvrDecAPI.DECResult.DRC_SUCCESS)
+                                {
+                                    src = null;
+                                    return;
+                                }
+                                num3 = info.dwDecodeSize;
+                                if (pFormat == 0x32555559)
+                                {
+                                    // Converted output is 3 bytes per pixel. For example, 704x480
+                                    // gives 1,013,760 bytes, which becomes the copy length below.
+                                    byte[] dst = new byte[num3 = (uint)((structure.nWidth * structure.nHeight) * 3)];
+                                    OpnDvrDecAPI.DVRConvertYUV2RGB(src, dst, structure.nWidth, structure.nHeight, true);
+                                    src = dst;
+                                }
+                                using (Bitmap bitmap = new Bitmap(structure.nWidth, structure.nHeight, PixelFormat.Format24bppRgb))
+                                {
+                                    BitmapData data2 = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
+                                    if (data2 != null)
+                                    {
+                                        try
+                                        {
+                                            // Copies num3 bytes straight to Scan0. This assumes a
+                                            // tightly packed buffer with no row padding.
+                                            Marshal.Copy(src, 0, data2.Scan0, (int)num3);
+                                        }
+                                        finally
+                                        {
+                                            bitmap.UnlockBits(data2);
+                                        }
+                                        using (MemoryStream stream = new MemoryStream())
+                                        {
+                                            bitmap.Save(stream, ImageFormat.Bmp);
+                                            stream.Position = 0L;
+                                            uint length = (uint)stream.Length;
+                                            byte[] buffer = new byte[length];
+                                            stream.Read(buffer, 0, (int)length);
+                                            data.width = structure.nWidth;
+                                            data.height = structure.nHeight;
+                                            // Displays get the raw RGB buffer, not the BMP bytes
+                                            // encoded just above.
+                                            data.buffer = src;
+                                            data.bufferSize = (int)num3;
+                                            data.bufferTime = now;
+                                            // When OSD names are off, the caption is empty instead
+                                            // of the camera's position name.
+                                            data.desc = this.bOSDName ? this.apiData.DvrCameraInfo[num - 1].lpszPositionName : "";
+                                        }
+                                    }
+                                }
+                                // The same BufferData instance is handed to every enabled display.
+                                if ((this.primaryDisplay != null) && this.primaryDisplay.enabled)
+                                {
+                                    this.primaryDisplay.drawArea.PushData(hndDVR, num, data);
+                                }
+                                if ((this.secondaryDisplay != null) && this.secondaryDisplay.enabled)
+                                {
+                                    this.secondaryDisplay.drawArea.PushData(hndDVR, num, data);
+                                }
+                                if ((this.tertiaryDisplay != null) && this.tertiaryDisplay.enabled)
+                                {
+                                    this.tertiaryDisplay.drawArea.PushData(hndDVR, num, data);
+                                }
+                            }
+                        }
+                    }
+                    return;
+                }
+                else
+                {
+                    int num14 = (int)Param2;
+                    switch (((short)Param1))
+                    {
+                        // Event 0xf1 carries a camera bitmask in Param2. Each camera whose bit is
+                        // clear gets a black 10x10 image. For example, Param2 = 0b101 blanks
+                        // camera 2 when three cameras are present. 0xffffffff means all bits are
+                        // set and is skipped.
+                        case 0xf1:
+                            if (Param2 != 0xffffffff)
+                            {
+                                BufferData data5 = new BufferData();
+                                Bitmap bitmap3 = new Bitmap(10, 10);
+                                for (int i = 0; i < bitmap3.Height; i++)
+                                {
+                                    for (int j = 0; j < bitmap3.Width; j++)
+                                    {
+                                        bitmap3.SetPixel(i, j, Color.Black);
+                                    }
+                                }
+                                byte[] buffer2 = null;
+                                DateTime time2 = DateTime.Now;
+                                ImageConverter converter2 = new ImageConverter();
+                                buffer2 = (byte[])converter2.ConvertTo(bitmap3, typeof(byte[]));
+                                // Width and height of 0 are passed along with the encoded image
+                                // bytes.
+                                data5.width = 0;
+                                data5.height = 0;
+                                data5.buffer = buffer2;
+                                data5.bufferSize = buffer2.Length;
+                                data5.bufferTime = time2;
+                                data5.desc = "";
+                                for (int x = 0; x < this.apiData.DvrSiteInfo.nCameraCount; x++)
+                                {
+                                    if (((long)Param2 & (1 << x)) == 0L)
+                                    {
+                                        if ((this.primaryDisplay != null) && this.primaryDisplay.enabled)
+                                        {
+                                            this.primaryDisplay.drawArea.PushData(hndDVR, x + 1, data5);
+                                        }
+                                        if ((this.secondaryDisplay != null) && this.secondaryDisplay.enabled)
+                                        {
+                                            this.secondaryDisplay.drawArea.PushData(hndDVR, x + 1, data5);
+                                        }
+                                        if ((this.tertiaryDisplay != null) && this.tertiaryDisplay.enabled)
+                                        {
+                                            this.tertiaryDisplay.drawArea.PushData(hndDVR, x + 1, data5);
+                                        }
+                                    }
+                                }
+                            }
+                            return;
+
+                        // Event 0xf6 with value 2 marks the link as lost. The connection thread
+                        // then reconnects on its next pass.
+                        case 0xf6:
+                            switch (num14)
+                            {
+                                case 2:
+                                    this.apiData.isConnected = false;
+                                    break;
+                            }
+                            break;
+                    }
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        /// <summary>
+        /// Builds a full-screen window for display 1, 2 or 3; any other number is treated as
+        /// display 1. Shows the pane at config.index, starts the sequence thread if enabled, and
+        /// ORs the display's cameras into the live masks.
+        /// </summary>
+        public void createDisplay(int DisplayNumber, DisplayConfiguration config, string Monitor)
+        {
+            try
+            {
+                VideoDisplay display = new VideoDisplay();
+                display.config = config;
+                display.form = new Display();
+                // Falls back to the first screen when no device name matches.
+                display.screen = Screen.AllScreens[0];
+                foreach (Screen screen in Screen.AllScreens)
+                {
+                    // Matches a screen when Monitor contains the last character of its device
+                    // name. With ten or more screens, different screens can share that character.
+                    if (Monitor.Contains(screen.DeviceName[screen.DeviceName.Length - 1].ToString()))
+                    {
+                        display.screen = screen;
+                        break;
+                    }
+                }
+                // Shown before it is sized, so the bounds are applied to a created window.
+                display.form.Show();
+                display.form.Top = display.screen.Bounds.Top;
+                display.form.Left = display.screen.Bounds.Left;
+                display.form.Width = display.screen.Bounds.Width;
+                display.form.Height = display.screen.Bounds.Height;
+                display.drawArea = new DivDrawArea();
+                Point location = new Point(0, 0);
+                Size size = new Size(display.form.Width, display.form.Height);
+                display.rectangle = new Rectangle(location, size);
+                display.form.SuspendLayout();
+                display.drawArea.Width = display.rectangle.Width;
+                display.drawArea.Height = display.rectangle.Height;
+                display.drawArea.Top = display.rectangle.Top;
+                display.drawArea.Left = display.rectangle.Left;
+                display.form.Controls.Add(display.drawArea);
+                display.drawArea.LoadData();
+                display.form.ResumeLayout();
+                this.CreateDivision(display, display.config.index);
+                switch (DisplayNumber)
+                {
+                    case 3:
+                        this.tertiaryDisplay = display;
+                        this.tertiaryDisplay.enabled = true;
+                        if (this.tertiaryDisplay.config.seqEnabled)
+                        {
+                            this.tertiaryDisplay.seqThread = new Thread(new ParameterizedThreadStart(this.SeqThread));
+                            // STA is set because the sequence thread works with display controls,
+                            // including media playback.
+                            this.tertiaryDisplay.seqThread.SetApartmentState(ApartmentState.STA);
+                            this.tertiaryDisplay.seqThread.Start(this.tertiaryDisplay);
+                        }
+                        break;
+
+                    case 2:
+                        this.secondaryDisplay = display;
+                        this.secondaryDisplay.enabled = true;
+                        if (this.secondaryDisplay.config.seqEnabled)
+                        {
+                            this.secondaryDisplay.seqThread = new Thread(new ParameterizedThreadStart(this.SeqThread));
+                            this.secondaryDisplay.seqThread.SetApartmentState(ApartmentState.STA);
+                            this.secondaryDisplay.seqThread.Start(this.secondaryDisplay);
+                        }
+                        break;
+
+                    default:
+                        this.primaryDisplay = display;
+                        this.primaryDisplay.enabled = true;
+                        if (this.primaryDisplay.config.seqEnabled)
+                        {
+                            this.primaryDisplay.seqThread = new Thread(new ParameterizedThreadStart(this.SeqThread));
+                            this.primaryDisplay.seqThread.SetApartmentState(ApartmentState.STA);
+                            this.primaryDisplay.seqThread.Start(this.primaryDisplay);
+                        }
+                        break;
+                }
+                // Bit n-1 of liveMask is camera n for cameras 1 to 32. Camera 33 and up use bit
+                // n-33 of liveMaskEx. For example, camera 35 sets bit 2 of liveMaskEx. Entries
+                // containing "." are files and are skipped. A non-numeric entry throws and aborts
+                // the rest of the method.
+                foreach (string[] strArray2 in display.config.seqPanes)
+                {
+                    foreach (string str in strArray2[2].Split(new char[] { ',' }))
+                    {
+                        if (!str.Contains("."))
+                        {
+                            if (Convert.ToInt32(str) < 0x21)
+                            {
+                                this.liveMask |= 1 << (Convert.ToInt32(str) - 1);
+                                continue;
+                            }
+                            this.liveMaskEx |= 1 << (Convert.ToInt32(str) - 0x21);
+                        }
+                    }
+                }
+                // Sent even when not yet connected. In that case ConnectionThread sends the masks
+                // again after connecting.
+                OpnDvrAPI.DVRSetLiveMaskEx(this.apiData.DvrHandle, 0, liveMask);
+                if (this.apiData.DvrSiteInfo.nCameraCount > 0x20)
+                {
+                    OpnDvrAPI.DVRSetLiveMaskEx(this.apiData.DvrHandle, 1, liveMaskEx);
+                }
+                this.logging("Display " + DisplayNumber.ToString() + " created succesfully.", EventLogEntryType.Information);
+            }
+            catch (Exception exception)
+            {
+                this.logging(exception.Message, EventLogEntryType.Error);
+            }
+        }
+
+        /// <summary>
+        /// Applies changed settings to one display: creating, closing or rebuilding it. The masks
+        /// are only cleared when display 1 is updated, so callers are expected to update display 1
+        /// first and then 2 and 3 so that all their cameras are added back.
+        /// </summary>
+        public void updateDisplay(int DisplayNumber, DisplayConfiguration config, string Monitor, bool enabled)
+        {
+            try
+            {
+                if (DisplayNumber == 1)
+                {
+                    this.liveMask = 0;
+                    this.liveMaskEx = 0;
+                }
+                VideoDisplay display = null;
+                switch (DisplayNumber)
+                {
+                    case 3:
+                        if ((this.tertiaryDisplay == null) && !enabled)
+                        {
+                            return;
+                        }
+                        if (this.tertiaryDisplay == null)
+                        {
+                            this.createDisplay(DisplayNumber, config, Monitor);
+                            return;
+                        }
+                        if (!this.tertiaryDisplay.enabled && !enabled)
+                        {
+                            return;
+                        }
+                        if (!this.tertiaryDisplay.enabled && enabled)
+                        {
+                            this.createDisplay(DisplayNumber, config, Monitor);
+                            return;
+                        }
+                        // Disabling closes the window and stops the sequence. The VideoDisplay
+                        // object is kept, so a later enable goes through createDisplay again.
+                        if (this.tertiaryDisplay.enabled && !enabled)
+                        {
+                            this.tertiaryDisplay.enabled = false;
+                            this.tertiaryDisplay.config.seqEnabled = false;
+                            this.tertiaryDisplay.form.Close();
+                            return;
+                        }
+                        display = this.tertiaryDisplay;
+                        break;
+
+                    case 2:
+                        if ((this.secondaryDisplay == null) && !enabled)
+                        {
+                            return;
+                        }
+                        if (this.secondaryDisplay == null)
+                        {
+                            this.createDisplay(DisplayNumber, config, Monitor);
+                            return;
+                        }
+                        if (!this.secondaryDisplay.enabled && !enabled)
+                        {
+                            return;
+                        }
+                        if (!this.secondaryDisplay.enabled && enabled)
+                        {
+                            this.createDisplay(DisplayNumber, config, Monitor);
+                            return;
+                        }
+                        if (this.secondaryDisplay.enabled && !enabled)
+                        {
+                            this.secondaryDisplay.enabled = false;
+                            this.secondaryDisplay.config.seqEnabled = false;
+                            this.secondaryDisplay.form.Close();
+                            return;
+                        }
+                        display = this.secondaryDisplay;
+                        break;
+
+                    default:
+                        if ((this.primaryDisplay == null) && !enabled)
+                        {
+                            return;
+                        }
+                        if (this.primaryDisplay == null)
+                        {
+                            this.createDisplay(DisplayNumber, config, Monitor);
+                            return;
+                        }
+                        if (!this.primaryDisplay.enabled && !enabled)
+                        {
+                            return;
+                        }
+                        if (!this.primaryDisplay.enabled && enabled)
+                        {
+                            this.createDisplay(DisplayNumber, config, Monitor);
+                            return;
+                        }
+                        if (this.primaryDisplay.enabled && !enabled)
+                        {
+                            this.primaryDisplay.enabled = false;
+                            this.primaryDisplay.config.seqEnabled = false;
+                            this.primaryDisplay.form.Close();
+                            return;
+                        }
+                        display = this.primaryDisplay;
+                        break;
+                }
+                // Stops any running sequence thread. The 1250 ms wait exceeds the sequence
+                // thread's 1 s sleep, so the old thread leaves its loop before a new one starts.
+                display.config.seqEnabled = false;
+                Thread.Sleep(0x4e2);
+                foreach (Screen screen in Screen.AllScreens)
+                {
+                    if (Monitor.Contains(screen.DeviceName[screen.DeviceName.Length - 1].ToString()))
+                    {
+                        display.screen = screen;
+                        break;
+                    }
+                }
+                // A window closed earlier is rebuilt along with a new draw area.
+                if (display.form.IsDisposed)
+                {
+                    display.form = new Display();
+                    display.form.Show();
+                    display.drawArea = new DivDrawArea();
+                    display.form.Controls.Add(display.drawArea);
+                    display.drawArea.LoadData();
+                }
+                display.form.Top = display.screen.Bounds.Top;
+                display.form.Left = display.screen.Bounds.Left;
+                display.form.Width = display.screen.Bounds.Width;
+                display.form.Height = display.screen.Bounds.Height;
+                Point location = new Point(0, 0);
+                Size size = new Size(display.form.Width, display.form.Height);
+                display.rectangle = new Rectangle(location, size);
+                display.form.SuspendLayout();
+                display.drawArea.Width = display.rectangle.Width;
+                display.drawArea.Height = display.rectangle.Height;
+                display.drawArea.Top = display.rectangle.Top;
+                display.drawArea.Left = display.rectangle.Left;
+                display.form.ResumeLayout();
+                // The new config replaces the old one only after the old sequence flag has been
+                // cleared, so the old thread sees false rather than the new value.
+                display.config = config;
+                this.CreateDivision(display, display.config.index);
+                switch (DisplayNumber)
+                {
+                    case 3:
+                        if (this.tertiaryDisplay.config.seqEnabled)
+                        {
+                            this.tertiaryDisplay.seqThread = new Thread(new ParameterizedThreadStart(this.SeqThread));
+                            this.tertiaryDisplay.seqThread.SetApartmentState(ApartmentState.STA);
+                            this.tertiaryDisplay.seqThread.Start(this.tertiaryDisplay);
+                        }
+                        break;
+
+                    case 2:
+                        if (this.secondaryDisplay.config.seqEnabled)
+                        {
+                            this.secondaryDisplay.seqThread = new Thread(new ParameterizedThreadStart(this.SeqThread));
+                            this.secondaryDisplay.seqThread.SetApartmentState(ApartmentState.STA);
+                            this.secondaryDisplay.seqThread.Start(this.secondaryDisplay);
+                        }
+                        break;
+
+                    default:
+                        if (this.primaryDisplay.config.seqEnabled)
+                        {
+                            this.primaryDisplay.seqThread = new Thread(new ParameterizedThreadStart(this.SeqThread));
+                            this.primaryDisplay.seqThread.SetApartmentState(ApartmentState.STA);
+                            this.primaryDisplay.seqThread.Start(this.primaryDisplay);
+                        }
+                        break;
+                }
+                foreach (string[] strArray2 in config.seqPanes)
+                {
+                    foreach (string str in strArray2[2].Split(new char[] { ',' }))
+                    {
+                        if (!str.Contains("."))
+                        {
+                            if (Convert.ToInt32(str) < 0x21)
+                            {
+                                this.liveMask |= 1 << (Convert.ToInt32(str) - 1);
+                                continue;
+                            }
+                            this.liveMaskEx |= 1 << (Convert.ToInt32(str) - 0x21);
+                        }
+                    }
+                }
+                OpnDvrAPI.DVRSetLiveMaskEx(this.apiData.DvrHandle, 0, this.liveMask);
+                if (this.apiData.DvrSiteInfo.nCameraCount > 0x20)
+                {
+                    OpnDvrAPI.DVRSetLiveMaskEx(this.apiData.DvrHandle, 1, this.liveMaskEx);
+                }
+                this.logging("Display " + DisplayNumber.ToString() + " updated succesfully.", EventLogEntryType.Information);
+            }
+            catch (Exception exception)
+            {
+                this.logging(exception.Message, EventLogEntryType.Error);
+            }
+        }
+
+        /// <summary>
+        /// Sets the layout from pane field 0 and fills the areas from the comma list in field 2, in
+        /// order starting at area 1. Numbers are live cameras. "name|bool" plays a video file with
+        /// the flag. ".avi" plays once. Any other file is loaded as an image. camerasToDecode is
+        /// rebuilt to match only the live cameras.
+        /// </summary>
+        private void CreateDivision(VideoDisplay display, int index)
+        {
+            string[] strArray = new string[3];
+            strArray = (string[])display.config.seqPanes[index];
+            // An unknown layout name leaves the previous division in place.
+            switch (strArray[0])
+            {
+                case "Single Camera":
+                    display.drawArea.Division = DivDrawArea.DivType.Div1;
+                    break;
+
+                case "4 Camera Division":
+                    display.drawArea.Division = DivDrawArea.DivType.Div4;
+                    break;
+
+                case "9 Camera Division":
+                    display.drawArea.Division = DivDrawArea.DivType.Div9;
+                    break;
+
+                case "16 Camera Division":
+                    display.drawArea.Division = DivDrawArea.DivType.Div16;
+                    break;
+
+                case "7 Camera Division":
+                    display.drawArea.Division = DivDrawArea.DivType.Div7;
+                    break;
+
+                case "10 Camera Division":
+                    display.drawArea.Division = DivDrawArea.DivType.Div10;
+                    break;
+
+                case "13 Camera Division":
+                    display.drawArea.Division = DivDrawArea.DivType.Div13;
+                    break;
+            }
+            int index2 = 1;
+            Array.Resize(ref display.camerasToDecode, 0);
+            foreach (string str in strArray[2].Split(new char[] { ',' }))
+            {
+                if (!str.Contains("."))
+                {
+                    display.drawArea.MapChannelToArea(index2, this.apiData.DvrHandle, Convert.ToInt32(str));
+                    Array.Resize(ref display.camerasToDecode, display.camerasToDecode.Length + 1);
+                    display.camerasToDecode[display.camerasToDecode.Length - 1] = str;
+                }
+                else if (str.Contains("|"))
+                {
+                    string[] strArray3 = str.Split(new char[] { '|' });
+                    display.drawArea.PlayAVIData(index2, this.filePath + @"\" + strArray3[0], Convert.ToBoolean(strArray3[1]));
+                }
+                else if (Path.GetExtension(str).ToLower() == ".avi")
+                {
+                    display.drawArea.PlayAVIData(index2, this.filePath + @"\" + str, false);
+                }
+                else
+                {
+                    Bitmap bitmap = new Bitmap(this.filePath + @"\" + str);
+                    BufferData data = new BufferData();
+                    byte[] buffer = null;
+                    DateTime time = DateTime.Now;
+                    ImageConverter converter = new ImageConverter();
+                    buffer = (byte[])converter.ConvertTo(bitmap, typeof(byte[]));
+                    data.width = bitmap.Width;
+                    data.height = bitmap.Height;
+                    data.buffer = buffer;
+                    data.bufferSize = buffer.Length;
+                    data.bufferTime = time;
+                    data.desc = "file";
+                    // Channel 0 detaches the area from live video before the still image is
+                    // pushed.
+                    display.drawArea.MapChannelToArea(index2, 0, 0);
+                    display.drawArea.PushImageData(index2, data);
+                }
+                index2++;
+            }
+        }
+
+        /// <summary>
+        /// Steps through seqPanes. Each pane is shown for the number of seconds given in field 1,
+        /// counted in 1 s ticks, and the sequence wraps at the end. Stops once config.seqEnabled is
+        /// cleared. A duration of 0 or less makes the next tick move on at once.
+        /// </summary>
+        private void SeqThread(object displayConfig)
+        {
+            VideoDisplay display = (VideoDisplay)displayConfig;
+            int index = 0;
+            int num2 = 0;
+            while (display.config.seqEnabled)
+            {
+                try
+                {
+                    if (num2 == 0)
+                    {
+                        string[] strArray = new string[3];
+                        strArray = (string[])display.config.seqPanes[index];
+                        num2 = Convert.ToInt32(strArray[1]);
+                        this.CreateDivision(display, index);
+                        index++;
+                    }
+                    if (!display.config.seqEnabled)
+                    {
+                        return;
+                    }
+                    Thread.Sleep(0x3e8);
+                    if (num2 > 0)
+                    {
+                        num2--;
+                    }
+                    if (index >= display.config.seqPanes.Count)
+                    {
+                        index = 0;
+                    }
+                }
+                catch (Exception exception)
+                {
+                    // Errors are logged and the loop keeps running. A pane that keeps failing is
+                    // logged again on every pass.
+                    this.logging(exception.Message, EventLogEntryType.Error);
+                }
+            }
+        }
+
+        public bool OSDName
+        {
+            get =>
+                this.bOSDName;
+            set =>
+                this.bOSDName = value;
+        }
+    }
+
+    public class OpnApiData
+    {
+        public int DvrHandle;
+        public int hDecoder;
+        public OpnDvrAPI.DVRSiteInfo DvrSiteInfo;
+        public OpnDvrAPI.DVRCameraInfo[] DvrCameraInfo;
+        public OpnDvrAPI.DVRHardwareInfo DvrHardwareInfo;
+        public string IPAddress;
+        public int Port;
+        public string Username;
+        public string Password;
+        public bool isConnected;
+        public GCHandle gcHandle;
+        public bool bConnect;
+    }
+
+    /// <summary>
+    /// State for one screen. camerasToDecode holds the camera numbers as strings, compared against
+    /// the callback's camera number.
+    /// </summary>
+    public class VideoDisplay
+    {
+        public bool enabled;
+        public Form form;
+        public Screen screen;
+        public Rectangle rectangle;
+        public DivDrawArea drawArea;
+        public DisplayConfiguration config;
+        public Thread seqThread;
+        public string[] camerasToDecode;
+
+        public VideoDisplay()
+        {
+            this.camerasToDecode = new string[0];
+        }
+    }
+}

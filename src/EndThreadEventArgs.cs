@@ -1,0 +1,30 @@
+using System;
+
+namespace Software_Spot_Monitor
+{
+    /// <summary>
+    /// Carries a worker's outcome to its end-of-thread handlers.
+    /// </summary>
+    public class EndThreadEventArgs : EventArgs
+    {
+        private ThreadResult threadResult;
+        /// <summary>
+        /// Result stays at its default until assigned.
+        /// </summary>
+        public EndThreadEventArgs()
+        {
+
+        }
+
+        public EndThreadEventArgs(ThreadResult result)
+        {
+            threadResult = result;
+        }
+
+        public ThreadResult Result
+        {
+            get { return threadResult; }
+            set { threadResult = value; }
+        }
+    }
+}
