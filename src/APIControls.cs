@@ -35,7 +35,7 @@ namespace Software_Spot_Monitor
         /// Still images and video files named in sequence panes are looked up under this folder by
         /// bare file name.
         /// </summary>
-        private string filePath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\SoftwareSpotMonitor\Files";
+        private string filePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SoftwareSpotMonitor", "Files");
 
         public APIControls(EventLog logSource)
         {
@@ -882,15 +882,15 @@ namespace Software_Spot_Monitor
                 else if (str.Contains("|"))
                 {
                     string[] strArray3 = str.Split(new char[] { '|' });
-                    display.drawArea.PlayAVIData(index2, this.filePath + @"\" + strArray3[0], Convert.ToBoolean(strArray3[1]));
+                    display.drawArea.PlayAVIData(index2, Path.Combine(this.filePath, strArray3[0]), Convert.ToBoolean(strArray3[1]));
                 }
                 else if (Path.GetExtension(str).ToLower() == ".avi")
                 {
-                    display.drawArea.PlayAVIData(index2, this.filePath + @"\" + str, false);
+                    display.drawArea.PlayAVIData(index2, Path.Combine(this.filePath, str), false);
                 }
                 else
                 {
-                    Bitmap bitmap = new Bitmap(this.filePath + @"\" + str);
+                    Bitmap bitmap = new Bitmap(Path.Combine(this.filePath, str));
                     BufferData data = new BufferData();
                     byte[] buffer = null;
                     DateTime time = DateTime.Now;

@@ -2,6 +2,13 @@ using System;
 
 namespace Software_Spot_Monitor
 {
+    public enum ThreadResult { Success, Fail };
+
+    /// <summary>
+    /// Handlers receive the EndThreadEventArgs built when background work finishes.
+    /// </summary>
+    public delegate void EndThreadEventHandler(object sender, EndThreadEventArgs e);
+
     /// <summary>
     /// Carries a worker's outcome to its end-of-thread handlers.
     /// </summary>
