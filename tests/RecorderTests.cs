@@ -1,0 +1,51 @@
+using Software_Spot_Monitor;
+using System.Drawing;
+using Xunit;
+
+public class RecorderTests : Harness
+{
+    /// <summary>
+    /// Camera 1 shows live with its name as caption, camera 2 has no video and gets the black
+    /// image; with OSDName off the caption goes.
+    /// </summary>
+    [Fact]
+    public void LiveCamerasShowInTheirAreas()
+    {
+        int port = FreePort();
+        this.StartRecorder(port, "\"Front Door\" -");
+        this.Api.Connect("127.0.0.1", port, "admin", "secret");
+        Assert.True(WaitFor(() => this.Logged("Connected Succesfully")));
+        this.Api.createDisplay(1, Config(false, "4 Camera Division", "0", "1,2"), "");
+        Display display = LastDisplay();
+        Area(display, 2).BackColor = Color.Blue;
+        Assert.True(WaitFor(() => Pixel(Area(display, 1), 300, 300).GetBrightness() > 0.2));
+        Assert.True(WaitFor(() => Pixel(Area(display, 2), 300, 300).ToArgb() == Color.Black.ToArgb()));
+        Assert.Equal(Color.Black.ToArgb(), Pixel(Area(display, 1), 1, 1).ToArgb());
+        this.Api.OSDName = false;
+        Assert.True(WaitFor(() => Near(Pixel(Area(display, 1), 1, 1), Pixel(Area(display, 1), 300, 300))));
+    }
+
+    [Fact]
+    public void ConnectionErrorsAreLogged()
+    {
+        int port = FreePort();
+        this.StartRecorder(port, "One");
+        this.Api.Connect("127.0.0.1", port, "admin", "wrong");
+        Assert.True(WaitFor(() => this.Logged("Unable to connect to recorder, username or password is incorrect.")));
+        this.StopRecorder();
+        Assert.True(WaitFor(() => this.Logged("Unable to connect to recorder, socket error."), 15));
+    }
+
+    [Fact]
+    public void LostLinkIsMarkedAndConnectsAgain()
+    {
+        int port = FreePort();
+        this.StartRecorder(port, "One");
+        this.Api.Connect("127.0.0.1", port, "admin", "secret");
+        Assert.True(WaitFor(() => this.Logged("Connected Succesfully")));
+        this.StopRecorder();
+        Assert.True(WaitFor(() => this.Logged("Unable to connect to recorder, socket error.")));
+        this.StartRecorder(port, "One");
+        Assert.True(WaitFor(() => this.Logged("Connected Succesfully") && this.Api.IsNewDVRConnection("127.0.0.1", port, "admin", "secret") == false, 15));
+    }
+}
