@@ -1,12 +1,11 @@
 // Stand-in for the recorder SDK's managed API, which cannot be had here: a small working
 // replacement with only the members that APIControls calls. It talks to the stand-in recorder
-// (stubs/Recorder) over TCP with text lines; a frame line is followed by its JPEG bytes.
+// (stubs/Recorder) over TCP in length-prefixed strings; a frame's is followed by its JPEG bytes.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
-using System.Text;
 using System.Threading;
 
 namespace OpnDvrLib
@@ -137,7 +136,7 @@ namespace OpnDvrLib
                 NetworkStream stream = client.GetStream();
                 stream.ReadTimeout = timeout;
                 Send(stream, "LOGIN\t" + username + "\t" + password);
-                string[] reply = ReadLine(stream).Split('\t');
+                string[] reply = new BinaryReader(stream).ReadString().Split('\t');
                 if (reply[0] != "OK")
                 {
                     client.Close();
@@ -232,11 +231,12 @@ namespace OpnDvrLib
             IntPtr memory = IntPtr.Zero;
             int memorySize = 0;
             int header = Marshal.SizeOf(typeof(DVRCaptureData));
+            BinaryReader reader = new BinaryReader(stream);
             try
             {
                 while (true)
                 {
-                    string[] words = ReadLine(stream).Split(' ');
+                    string[] words = reader.ReadString().Split(' ');
                     LiveCallBackDelegate callback = site.callback;
                     if ((callback == null) || (site.stream != stream))
                     {
@@ -247,8 +247,8 @@ namespace OpnDvrLib
                         callback(handle, StatusVideo, uint.Parse(words[1]), instance);
                         continue;
                     }
-                    // FRAME camera width height length, then the JPEG bytes.
-                    byte[] frame = ReadBytes(stream, int.Parse(words[4]));
+                    // FRAME camera width height, then the JPEG's length and bytes.
+                    byte[] frame = reader.ReadBytes(reader.ReadInt32());
                     if (header + frame.Length > memorySize)
                     {
                         LowMemory.Free(memory, memorySize);
@@ -311,42 +311,12 @@ namespace OpnDvrLib
             return DVRResult.DERR_SUCCESS;
         }
 
-        private static void Send(Stream stream, string line)
+        private static void Send(Stream stream, string message)
         {
-            byte[] bytes = Encoding.UTF8.GetBytes(line + "\n");
             lock (stream)
             {
-                stream.Write(bytes, 0, bytes.Length);
+                new BinaryWriter(stream).Write(message);
             }
-        }
-
-        private static string ReadLine(Stream stream)
-        {
-            List<byte> line = new List<byte>();
-            int b;
-            while ((b = stream.ReadByte()) != '\n')
-            {
-                if (b < 0)
-                {
-                    throw new EndOfStreamException();
-                }
-                line.Add((byte)b);
-            }
-            return Encoding.UTF8.GetString(line.ToArray());
-        }
-
-        private static byte[] ReadBytes(Stream stream, int count)
-        {
-            byte[] bytes = new byte[count];
-            for (int done = 0, read; done < count; done += read)
-            {
-                read = stream.Read(bytes, done, count - done);
-                if (read <= 0)
-                {
-                    throw new EndOfStreamException();
-                }
-            }
-            return bytes;
         }
 
         /// <summary>

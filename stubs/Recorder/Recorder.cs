@@ -1,16 +1,14 @@
 // Stand-in for the network video recorder (a device, not rebuilt here). It listens on 127.0.0.1
-// and speaks the text protocol of the OpnDvrLib stand-in: after a login it streams a few JPEG
+// and speaks the protocol of the OpnDvrLib stand-in, length-prefixed strings: after a login it streams a few JPEG
 // frames a second of each camera in the live mask that has video, and answers every live start
 // and mask with the mask of cameras that have video.
 // Usage: mono Recorder.exe PORT USERNAME PASSWORD CAMERA... (a camera given as "-" has no video)
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 
 internal static class Recorder
@@ -49,22 +47,25 @@ internal static class Recorder
             using (client)
             {
                 NetworkStream stream = client.GetStream();
-                string[] login = ReadLine(stream).Split('\t');
+                BinaryReader reader = new BinaryReader(stream);
+                BinaryWriter writer = new BinaryWriter(stream);
+                string[] login = reader.ReadString().Split('\t');
                 if ((login.Length != 3) || (login[1] != username) || (login[2] != password))
                 {
                     Console.WriteLine("Login refused for " + (login.Length > 1 ? login[1] : "?"));
-                    Send(stream, "DENIED");
+                    writer.Write("DENIED");
                     return;
                 }
                 Console.WriteLine("Login of " + username);
-                Send(stream, "OK\t" + string.Join("\t", Array.ConvertAll(cameras, c => c == "-" ? "" : c)));
+                writer.Write("OK\t" + string.Join("\t", Array.ConvertAll(cameras, c => c == "-" ? "" : c)));
                 uint[] masks = new uint[2];
                 bool live = false;
-                while (true)
+                // Readable with nothing to read: the client has closed the link.
+                while (!client.Client.Poll(0, SelectMode.SelectRead) || stream.DataAvailable)
                 {
                     while (stream.DataAvailable)
                     {
-                        string[] command = ReadLine(stream).Split(' ');
+                        string[] command = reader.ReadString().Split(' ');
                         if (command[0] == "MASK")
                         {
                             masks[int.Parse(command[1])] = uint.Parse(command[2]);
@@ -73,7 +74,7 @@ internal static class Recorder
                         live |= command[0] == "LIVE";
                         if (live)
                         {
-                            Send(stream, "VIDEO " + VideoMask());
+                            writer.Write("VIDEO " + VideoMask());
                         }
                     }
                     for (int n = 1; live && (n <= cameras.Length); n++)
@@ -81,8 +82,9 @@ internal static class Recorder
                         if ((cameras[n - 1] != "-") && ((masks[(n - 1) / 32] >> ((n - 1) % 32) & 1) != 0))
                         {
                             byte[] jpeg = Frame(n);
-                            Send(stream, "FRAME " + n + " 352 288 " + jpeg.Length);
-                            stream.Write(jpeg, 0, jpeg.Length);
+                            writer.Write("FRAME " + n + " 352 288");
+                            writer.Write(jpeg.Length);
+                            writer.Write(jpeg);
                         }
                     }
                     Thread.Sleep(200);
@@ -125,26 +127,5 @@ internal static class Recorder
             bitmap.Save(stream, ImageFormat.Jpeg);
             return stream.ToArray();
         }
-    }
-
-    private static void Send(Stream stream, string line)
-    {
-        byte[] bytes = Encoding.UTF8.GetBytes(line + "\n");
-        stream.Write(bytes, 0, bytes.Length);
-    }
-
-    private static string ReadLine(Stream stream)
-    {
-        List<byte> line = new List<byte>();
-        int b;
-        while ((b = stream.ReadByte()) != '\n')
-        {
-            if (b < 0)
-            {
-                throw new EndOfStreamException();
-            }
-            line.Add((byte)b);
-        }
-        return Encoding.UTF8.GetString(line.ToArray());
     }
 }
