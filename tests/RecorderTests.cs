@@ -1,5 +1,6 @@
 using Software_Spot_Monitor;
 using System.Drawing;
+using System.Windows.Forms;
 using Xunit;
 
 public class RecorderTests : Harness
@@ -18,11 +19,12 @@ public class RecorderTests : Harness
         this.Api.createDisplay(1, Config(false, "4 Camera Division", "0", "1,2"), "");
         Display display = LastDisplay();
         Area(display, 2).BackColor = Color.Blue;
-        Assert.True(WaitFor(() => Pixel(Area(display, 1), 300, 300).GetBrightness() > 0.2));
-        Assert.True(WaitFor(() => Pixel(Area(display, 2), 300, 300).ToArgb() == Color.Black.ToArgb()));
-        Assert.Equal(Color.Black.ToArgb(), Pixel(Area(display, 1), 1, 1).ToArgb());
+        Control live = Area(display, 1);
+        Assert.True(WaitFor(() => Pixel(live, live.Width - 20, live.Height - 20).GetBrightness() > 0.2));
+        Assert.True(WaitFor(() => Pixel(Area(display, 2), 100, 100).ToArgb() == Color.Black.ToArgb()));
+        Assert.Equal(Color.Black.ToArgb(), Pixel(live, 1, 1).ToArgb());
         this.Api.OSDName = false;
-        Assert.True(WaitFor(() => Near(Pixel(Area(display, 1), 1, 1), Pixel(Area(display, 1), 300, 300))));
+        Assert.True(WaitFor(() => Near(Pixel(live, 1, 1), Pixel(live, live.Width - 20, live.Height - 20))));
     }
 
     [Fact]
