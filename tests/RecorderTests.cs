@@ -6,15 +6,24 @@ using Xunit;
 public class RecorderTests : Harness
 {
     /// <summary>
+    /// Starts the stand-in recorder on a free port and connects to it as admin.
+    /// </summary>
+    private int ConnectToRecorder(string cameras, string password)
+    {
+        int port = FreePort();
+        this.StartRecorder(port, cameras);
+        this.Api.Connect("127.0.0.1", port, "admin", password);
+        return port;
+    }
+
+    /// <summary>
     /// Camera 1 shows live with its name as caption, camera 2 has no video and gets the black
     /// image; with OSDName off the caption goes.
     /// </summary>
     [Fact]
     public void LiveCamerasShowInTheirAreas()
     {
-        int port = FreePort();
-        this.StartRecorder(port, "\"Front Door\" -");
-        this.Api.Connect("127.0.0.1", port, "admin", "secret");
+        this.ConnectToRecorder("\"Front Door\" -", "secret");
         Assert.True(WaitFor(() => this.Logged("Connected Succesfully")));
         this.Api.createDisplay(1, Config(false, "4 Camera Division", "0", "1,2"), "");
         Display display = LastDisplay();
@@ -30,9 +39,7 @@ public class RecorderTests : Harness
     [Fact]
     public void ConnectionErrorsAreLogged()
     {
-        int port = FreePort();
-        this.StartRecorder(port, "One");
-        this.Api.Connect("127.0.0.1", port, "admin", "wrong");
+        this.ConnectToRecorder("One", "wrong");
         Assert.True(WaitFor(() => this.Logged("Unable to connect to recorder, username or password is incorrect.")));
         this.StopRecorder();
         Assert.True(WaitFor(() => this.Logged("Unable to connect to recorder, socket error."), 15));
@@ -41,9 +48,7 @@ public class RecorderTests : Harness
     [Fact]
     public void LostLinkIsMarkedAndConnectsAgain()
     {
-        int port = FreePort();
-        this.StartRecorder(port, "One");
-        this.Api.Connect("127.0.0.1", port, "admin", "secret");
+        int port = this.ConnectToRecorder("One", "secret");
         Assert.True(WaitFor(() => this.Logged("Connected Succesfully")));
         this.StopRecorder();
         Assert.True(WaitFor(() => this.Logged("Unable to connect to recorder, socket error.")));

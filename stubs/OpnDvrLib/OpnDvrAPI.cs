@@ -1,6 +1,7 @@
 // Stand-in for the recorder SDK's managed API, which cannot be had here: a small working
 // replacement with only the members that APIControls calls. It talks to the stand-in recorder
-// (stubs/Recorder) over TCP in length-prefixed strings; a frame's is followed by its JPEG bytes.
+// (stubs/Recorder) over TCP in length-prefixed strings; a frame's string is followed by the
+// length and bytes of its JPEG.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -158,8 +159,8 @@ namespace OpnDvrLib
 
         public static DVRResult DVRDisconnectSite(int handle)
         {
-            Site site = Find(sites, handle);
-            if ((site == null) || (site.client == null))
+            Site site = Connected(handle);
+            if (site == null)
             {
                 return DVRResult.DERR_NOT_CONNECTED;
             }
