@@ -157,14 +157,16 @@ namespace OpnDvrLib
             }
         }
 
+        /// <summary>
+        /// Stops live video and closes the link.
+        /// </summary>
         public static DVRResult DVRDisconnectSite(int handle)
         {
-            Site site = Connected(handle);
-            if (site == null)
+            if (DVRStopLive(handle) != DVRResult.DERR_SUCCESS)
             {
                 return DVRResult.DERR_NOT_CONNECTED;
             }
-            site.callback = null;
+            Site site = Connected(handle);
             site.client.Close();
             site.client = null;
             return DVRResult.DERR_SUCCESS;
