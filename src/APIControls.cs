@@ -111,13 +111,14 @@ namespace Software_Spot_Monitor
         }
 
         /// <summary>
-        /// Does nothing when no connection handle exists. The return value is always true.
+        /// Ends the connection thread's loop, and tears down the link when a connection handle
+        /// exists. The return value is always true.
         /// </summary>
         public bool Disconnect()
         {
+            this.apiData.bConnect = false;
             if (this.apiData.DvrHandle != 0)
             {
-                this.apiData.bConnect = false;
                 this.apiData.isConnected = false;
                 // Gives the connection thread's 250 ms loop time to notice bConnect being false
                 // before the handle is torn down underneath it.
@@ -466,6 +467,7 @@ namespace Software_Spot_Monitor
                                 DateTime time2 = DateTime.Now;
                                 ImageConverter converter2 = new ImageConverter();
                                 buffer2 = (byte[])converter2.ConvertTo(bitmap3, typeof(byte[]));
+                                bitmap3.Dispose();
                                 // Width and height of 0 are passed along with the encoded image
                                 // bytes.
                                 data5.width = 0;
@@ -898,6 +900,7 @@ namespace Software_Spot_Monitor
                     buffer = (byte[])converter.ConvertTo(bitmap, typeof(byte[]));
                     data.width = bitmap.Width;
                     data.height = bitmap.Height;
+                    bitmap.Dispose();
                     data.buffer = buffer;
                     data.bufferSize = buffer.Length;
                     data.bufferTime = time;

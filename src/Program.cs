@@ -47,8 +47,6 @@ namespace Software_Spot_Monitor
                 api.logging(exception.Message, EventLogEntryType.Error);
             }
             api.Dispose();
-            // The connection thread goes on retrying while the recorder cannot be reached.
-            Environment.Exit(0);
         }
 
         internal void Start()

@@ -51,7 +51,12 @@ public abstract class Harness : IDisposable
 
     protected bool Logged(string message)
     {
-        return new EventLog("Application").Entries.Cast<EventLogEntry>().Any(e => e.Source == this.Log.Source && e.Message == message);
+        return this.Count(message) > 0;
+    }
+
+    protected int Count(string message)
+    {
+        return new EventLog("Application").Entries.Cast<EventLogEntry>().Count(e => e.Source == this.Log.Source && e.Message == message);
     }
 
     protected static bool WaitFor(Func<bool> condition, int seconds = 10)

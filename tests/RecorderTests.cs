@@ -43,6 +43,9 @@ public class RecorderTests : Harness
         Assert.True(WaitFor(() => this.Logged("Unable to connect to recorder, username or password is incorrect.")));
         this.StopRecorder();
         Assert.True(WaitFor(() => this.Logged("Unable to connect to recorder, socket error."), 15));
+        this.Api.Dispose();
+        int errors = this.Count("Unable to connect to recorder, socket error.");
+        Assert.False(WaitFor(() => this.Count("Unable to connect to recorder, socket error.") > errors, 7));
     }
 
     [Fact]
