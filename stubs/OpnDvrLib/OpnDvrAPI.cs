@@ -94,7 +94,12 @@ namespace OpnDvrLib
 
         public static DVRResult DVRFreeLibrary()
         {
-            foreach (int handle in new List<int>(sites.Keys))
+            List<int> handles;
+            lock (sites)
+            {
+                handles = new List<int>(sites.Keys);
+            }
+            foreach (int handle in handles)
             {
                 DVRCloseConnection(handle);
             }
