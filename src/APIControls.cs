@@ -194,7 +194,7 @@ namespace Software_Spot_Monitor
                                                             this.apiData.Port,
                                                             this.apiData.Username,
                                                             this.apiData.Password,
-                                                            0x1f40);
+                                                            8000);
                         if (dvresult != OpnDvrAPI.DVRResult.DERR_SUCCESS)
                         {
                             // The handle is closed and zeroed on every failed connect, so the next
@@ -279,7 +279,7 @@ namespace Software_Spot_Monitor
                         // 64 and is only sent when the site reports more than 32 cameras. Both are
                         // built in createDisplay and updateDisplay.
                         OpnDvrAPI.DVRSetLiveMaskEx(this.apiData.DvrHandle, 0, liveMask);
-                        if (this.apiData.DvrSiteInfo.nCameraCount > 0x20)
+                        if (this.apiData.DvrSiteInfo.nCameraCount > 32)
                         {
                             OpnDvrAPI.DVRSetLiveMaskEx(this.apiData.DvrHandle, 1, liveMaskEx);
                         }
@@ -298,7 +298,7 @@ namespace Software_Spot_Monitor
                 }
                 if (!this.apiData.isConnected)
                 {
-                    Thread.Sleep(0x1388);
+                    Thread.Sleep(5000);
                 }
                 Thread.Sleep(250);
             }
@@ -605,19 +605,19 @@ namespace Software_Spot_Monitor
                     {
                         if (!str.Contains("."))
                         {
-                            if (Convert.ToInt32(str) < 0x21)
+                            if (Convert.ToInt32(str) < 33)
                             {
                                 this.liveMask |= 1 << (Convert.ToInt32(str) - 1);
                                 continue;
                             }
-                            this.liveMaskEx |= 1 << (Convert.ToInt32(str) - 0x21);
+                            this.liveMaskEx |= 1 << (Convert.ToInt32(str) - 33);
                         }
                     }
                 }
                 // Sent even when not yet connected. In that case ConnectionThread sends the masks
                 // again after connecting.
                 OpnDvrAPI.DVRSetLiveMaskEx(this.apiData.DvrHandle, 0, liveMask);
-                if (this.apiData.DvrSiteInfo.nCameraCount > 0x20)
+                if (this.apiData.DvrSiteInfo.nCameraCount > 32)
                 {
                     OpnDvrAPI.DVRSetLiveMaskEx(this.apiData.DvrHandle, 1, liveMaskEx);
                 }
@@ -738,7 +738,7 @@ namespace Software_Spot_Monitor
                 // Stops any running sequence thread. The 1250 ms wait exceeds the sequence
                 // thread's 1 s sleep, so the old thread leaves its loop before a new one starts.
                 display.config.seqEnabled = false;
-                Thread.Sleep(0x4e2);
+                Thread.Sleep(1250);
                 foreach (Screen screen in Screen.AllScreens)
                 {
                     if (Monitor.Contains(screen.DeviceName[screen.DeviceName.Length - 1].ToString()))
@@ -808,17 +808,17 @@ namespace Software_Spot_Monitor
                     {
                         if (!str.Contains("."))
                         {
-                            if (Convert.ToInt32(str) < 0x21)
+                            if (Convert.ToInt32(str) < 33)
                             {
                                 this.liveMask |= 1 << (Convert.ToInt32(str) - 1);
                                 continue;
                             }
-                            this.liveMaskEx |= 1 << (Convert.ToInt32(str) - 0x21);
+                            this.liveMaskEx |= 1 << (Convert.ToInt32(str) - 33);
                         }
                     }
                 }
                 OpnDvrAPI.DVRSetLiveMaskEx(this.apiData.DvrHandle, 0, this.liveMask);
-                if (this.apiData.DvrSiteInfo.nCameraCount > 0x20)
+                if (this.apiData.DvrSiteInfo.nCameraCount > 32)
                 {
                     OpnDvrAPI.DVRSetLiveMaskEx(this.apiData.DvrHandle, 1, this.liveMaskEx);
                 }
@@ -940,7 +940,7 @@ namespace Software_Spot_Monitor
                     {
                         return;
                     }
-                    Thread.Sleep(0x3e8);
+                    Thread.Sleep(1000);
                     if (num2 > 0)
                     {
                         num2--;
