@@ -167,10 +167,10 @@ namespace Software_Spot_Monitor
         /// </summary>
         private void ConnectionThread()
         {
-            OpnDvrAPI.DVRResult dvresult;
-            OpnDvrAPI.LiveCallBackDelegate method = null;
-            IntPtr ptr;
-            int num;
+            OpnDvrAPI.DVRResult result;
+            OpnDvrAPI.LiveCallBackDelegate callback = null;
+            IntPtr callbackPointer;
+            int index;
             // Initialised here, on this thread, and freed in Dispose.
             OpnDvrAPI.DVRInitLibrary(false);
             while (this.apiData.bConnect)
@@ -189,13 +189,13 @@ namespace Software_Spot_Monitor
                                 throw new Exception("Failed to initiate connection.");
                             }
                         }
-                        dvresult = OpnDvrAPI.DVRConnectSite(this.apiData.DvrHandle,
+                        result = OpnDvrAPI.DVRConnectSite(this.apiData.DvrHandle,
                                                             this.apiData.IPAddress,
                                                             this.apiData.Port,
                                                             this.apiData.Username,
                                                             this.apiData.Password,
                                                             8000);
-                        if (dvresult != OpnDvrAPI.DVRResult.DERR_SUCCESS)
+                        if (result != OpnDvrAPI.DVRResult.DERR_SUCCESS)
                         {
                             // The handle is closed and zeroed on every failed connect, so the next
                             // retry opens a new one.
@@ -204,7 +204,7 @@ namespace Software_Spot_Monitor
                             // Result codes 5 and 6 are both reported as bad credentials, and 8 and
                             // 10 as socket errors. Any other code falls through to the generic
                             // message.
-                            switch (((int)dvresult))
+                            switch ((int)result)
                             {
                                 case 5:
                                     throw new Exception("Unable to connect to recorder, username or password is incorrect.");
@@ -233,8 +233,8 @@ namespace Software_Spot_Monitor
                         // The native structure needs cbSize set to the managed marshalled size
                         // before the call.
                         this.apiData.DvrSiteInfo.cbSize = Marshal.SizeOf(typeof(OpnDvrAPI.DVRSiteInfo));
-                        dvresult = OpnDvrAPI.DVRGetSiteInfo(this.apiData.DvrHandle, ref this.apiData.DvrSiteInfo);
-                        if (dvresult != OpnDvrAPI.DVRResult.DERR_SUCCESS)
+                        result = OpnDvrAPI.DVRGetSiteInfo(this.apiData.DvrHandle, ref this.apiData.DvrSiteInfo);
+                        if (result != OpnDvrAPI.DVRResult.DERR_SUCCESS)
                         {
                             OpnDvrAPI.DVRCloseConnection(this.apiData.DvrHandle);
                             this.apiData.DvrHandle = 0;
@@ -250,31 +250,31 @@ namespace Software_Spot_Monitor
                         // A fresh decoder is opened per connection, so the formats set below apply
                         // to the current camera list.
                         this.apiData.hDecoder = OpnDvrDecAPI.DVRDecoderOpen();
-                        num = 0;
-                        while (num < this.apiData.DvrSiteInfo.nCameraCount)
+                        index = 0;
+                        while (index < this.apiData.DvrSiteInfo.nCameraCount)
                         {
-                            this.apiData.DvrCameraInfo[num] = new OpnDvrAPI.DVRCameraInfo();
-                            this.apiData.DvrCameraInfo[num].cbSize = Marshal.SizeOf((object)this.apiData.DvrCameraInfo[num]);
+                            this.apiData.DvrCameraInfo[index] = new OpnDvrAPI.DVRCameraInfo();
+                            this.apiData.DvrCameraInfo[index].cbSize = Marshal.SizeOf(this.apiData.DvrCameraInfo[index]);
                             // Cameras are numbered from 1 on the recorder side and from 0 in the
                             // array.
                             OpnDvrAPI.DVRGetCameraInfo(
                                 this.apiData.DvrHandle,
-                                num + 1,
-                                ref this.apiData.DvrCameraInfo[num]);
+                                index + 1,
+                                ref this.apiData.DvrCameraInfo[index]);
                             // The format code is passed per camera number. Decoded output is
                             // flipped top to bottom.
-                            OpnDvrDecAPI.DVRDecoderSetFormat(this.apiData.hDecoder, num + 1, 0x32424752, OpnDvrDecAPI.FlipMode.TOP_BOTTOM_FLIP);
-                            num++;
+                            OpnDvrDecAPI.DVRDecoderSetFormat(this.apiData.hDecoder, index + 1, 0x32424752, OpnDvrDecAPI.FlipMode.TOP_BOTTOM_FLIP);
+                            index++;
                         }
                         OpnDvrAPI.DVRSetCallbackFlag(this.apiData.DvrHandle, 1);
-                        method = new OpnDvrAPI.LiveCallBackDelegate(this.LiveCallbackEx);
+                        callback = new OpnDvrAPI.LiveCallBackDelegate(this.LiveCallbackEx);
                         // The delegate is held by a GCHandle so the native library's function
                         // pointer stays valid. It is released on reconnect or in Dispose.
-                        this.apiData.gcHandle = GCHandle.Alloc(method);
-                        ptr = Marshal.GetFunctionPointerForDelegate(method);
+                        this.apiData.gcHandle = GCHandle.Alloc(callback);
+                        callbackPointer = Marshal.GetFunctionPointerForDelegate(callback);
                         // The function pointer is passed as 32 bits, which limits this call to a
                         // 32-bit process.
-                        dvresult = OpnDvrAPI.DVRStartLiveEx(this.apiData.DvrHandle, ptr.ToInt32(), 0, OpnDvrAPI.DVRVideoDataType.DV_SV_FRAME);
+                        result = OpnDvrAPI.DVRStartLiveEx(this.apiData.DvrHandle, callbackPointer.ToInt32(), 0, OpnDvrAPI.DVRVideoDataType.DV_SV_FRAME);
                         // Mask 0 covers cameras 1 to 32, one bit each. Mask 1 covers cameras 33 to
                         // 64 and is only sent when the site reports more than 32 cameras. Both are
                         // built in createDisplay and updateDisplay.
@@ -325,89 +325,88 @@ namespace Software_Spot_Monitor
             {
                 // Frames are decoded only when at least one display lists this camera, so unused
                 // cameras cost no decode time.
-                if ((Param1 > 0) && ((long)Param1 <= (long)this.apiData.DvrSiteInfo.nCameraCount))
+                if ((Param1 > 0) && (Param1 <= this.apiData.DvrSiteInfo.nCameraCount))
                 {
-                    bool flag = false;
+                    bool decode = false;
                     if (this.primaryDisplay != null)
                     {
-                        foreach (string str in this.primaryDisplay.camerasToDecode)
+                        foreach (string listed in this.primaryDisplay.camerasToDecode)
                         {
-                            if (str == Param1.ToString())
+                            if (listed == Param1.ToString())
                             {
-                                flag = true;
+                                decode = true;
                             }
                         }
                     }
                     if (this.secondaryDisplay != null)
                     {
-                        foreach (string str2 in this.secondaryDisplay.camerasToDecode)
+                        foreach (string listed in this.secondaryDisplay.camerasToDecode)
                         {
-                            if (str2 == Param1.ToString())
+                            if (listed == Param1.ToString())
                             {
-                                flag = true;
+                                decode = true;
                             }
                         }
                     }
                     if (this.tertiaryDisplay != null)
                     {
-                        foreach (string str3 in this.tertiaryDisplay.camerasToDecode)
+                        foreach (string listed in this.tertiaryDisplay.camerasToDecode)
                         {
-                            if (str3 == Param1.ToString())
+                            if (listed == Param1.ToString())
                             {
-                                flag = true;
+                                decode = true;
                             }
                         }
                     }
-                    if (flag)
+                    if (decode)
                     {
                         BufferData data = new BufferData();
                         OpnDvrAPI.DVRCaptureData structure = (OpnDvrAPI.DVRCaptureData)Marshal.PtrToStructure((IntPtr)((long)Param2), typeof(OpnDvrAPI.DVRCaptureData));
-                        int num = (int)Param1;
+                        int camera = (int)Param1;
                         DateTime now = DateTime.Now;
                         uint pFormat = 0;
-                        byte[] src = null;
-                        uint num3 = 0;
+                        byte[] decoded = null;
+                        uint copySize = 0;
                         // Push, prepare, pop: the decoded size comes from prepare and sizes the
                         // buffer that pop fills. When pop fails, the frame is dropped.
-                        if (OpnDvrDecAPI.DVRDecoderPush(this.apiData.hDecoder, num, structure.lpEncFrameData, structure.dwEncFrameSize) == OpnDvrDecAPI.DECResult.DRC_SUCCESS)
+                        if (OpnDvrDecAPI.DVRDecoderPush(this.apiData.hDecoder, camera, structure.lpEncFrameData, structure.dwEncFrameSize) == OpnDvrDecAPI.DECResult.DRC_SUCCESS)
                         {
                             OpnDvrDecAPI.DVRDecoderPrepareInfo info = new OpnDvrDecAPI.DVRDecoderPrepareInfo();
                             if (OpnDvrDecAPI.DVRDecoderPrepare(this.apiData.hDecoder, ref info) == OpnDvrDecAPI.DECResult.DRC_SUCCESS)
                             {
-                                src = new byte[info.dwDecodeSize];
-                                if (OpnDvrDecAPI.DVRDecoderPop(this.apiData.hDecoder, src, ref pFormat) != OpnDvrDecAPI.DECResult.DRC_SUCCESS)
+                                decoded = new byte[info.dwDecodeSize];
+                                if (OpnDvrDecAPI.DVRDecoderPop(this.apiData.hDecoder, decoded, ref pFormat) != OpnDvrDecAPI.DECResult.DRC_SUCCESS)
                                 {
-                                    src = null;
                                     return;
                                 }
-                                num3 = info.dwDecodeSize;
+                                copySize = info.dwDecodeSize;
                                 if (pFormat == 0x32555559)
                                 {
                                     // Converted output is 3 bytes per pixel. For example, 704x480
                                     // gives 1,013,760 bytes, which becomes the copy length below.
-                                    byte[] dst = new byte[num3 = (uint)((structure.nWidth * structure.nHeight) * 3)];
-                                    OpnDvrDecAPI.DVRConvertYUV2RGB(src, dst, structure.nWidth, structure.nHeight, true);
-                                    src = dst;
+                                    byte[] rgb = new byte[copySize = (uint)((structure.nWidth * structure.nHeight) * 3)];
+                                    OpnDvrDecAPI.DVRConvertYUV2RGB(decoded, rgb, structure.nWidth, structure.nHeight, true);
+                                    decoded = rgb;
                                 }
                                 using (Bitmap bitmap = new Bitmap(structure.nWidth, structure.nHeight, PixelFormat.Format24bppRgb))
                                 {
-                                    BitmapData data2 = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
-                                    if (data2 != null)
+                                    BitmapData bits = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
+                                    if (bits != null)
                                     {
                                         try
                                         {
-                                            // Copies num3 bytes straight to Scan0. This assumes a
+                                            // Copies copySize bytes straight to Scan0. This assumes a
                                             // tightly packed buffer with no row padding.
-                                            Marshal.Copy(src, 0, data2.Scan0, (int)num3);
+                                            Marshal.Copy(decoded, 0, bits.Scan0, (int)copySize);
                                         }
                                         finally
                                         {
-                                            bitmap.UnlockBits(data2);
+                                            bitmap.UnlockBits(bits);
                                         }
                                         using (MemoryStream stream = new MemoryStream())
                                         {
                                             bitmap.Save(stream, ImageFormat.Bmp);
-                                            stream.Position = 0L;
+                                            stream.Position = 0;
                                             uint length = (uint)stream.Length;
                                             byte[] buffer = new byte[length];
                                             stream.Read(buffer, 0, (int)length);
@@ -415,27 +414,27 @@ namespace Software_Spot_Monitor
                                             data.height = structure.nHeight;
                                             // Displays get the raw RGB buffer, not the BMP bytes
                                             // encoded just above.
-                                            data.buffer = src;
-                                            data.bufferSize = (int)num3;
+                                            data.buffer = decoded;
+                                            data.bufferSize = (int)copySize;
                                             data.bufferTime = now;
                                             // When OSD names are off, the caption is empty instead
                                             // of the camera's position name.
-                                            data.desc = this.bOSDName ? this.apiData.DvrCameraInfo[num - 1].lpszPositionName : "";
+                                            data.desc = this.bOSDName ? this.apiData.DvrCameraInfo[camera - 1].lpszPositionName : "";
                                         }
                                     }
                                 }
                                 // The same BufferData instance is handed to every enabled display.
                                 if ((this.primaryDisplay != null) && this.primaryDisplay.enabled)
                                 {
-                                    this.primaryDisplay.drawArea.PushData(hndDVR, num, data);
+                                    this.primaryDisplay.drawArea.PushData(hndDVR, camera, data);
                                 }
                                 if ((this.secondaryDisplay != null) && this.secondaryDisplay.enabled)
                                 {
-                                    this.secondaryDisplay.drawArea.PushData(hndDVR, num, data);
+                                    this.secondaryDisplay.drawArea.PushData(hndDVR, camera, data);
                                 }
                                 if ((this.tertiaryDisplay != null) && this.tertiaryDisplay.enabled)
                                 {
-                                    this.tertiaryDisplay.drawArea.PushData(hndDVR, num, data);
+                                    this.tertiaryDisplay.drawArea.PushData(hndDVR, camera, data);
                                 }
                             }
                         }
@@ -444,7 +443,7 @@ namespace Software_Spot_Monitor
                 }
                 else
                 {
-                    int num14 = (int)Param2;
+                    int eventValue = (int)Param2;
                     switch (((short)Param1))
                     {
                         // Event 0xf1 carries a camera bitmask in Param2. Each camera whose bit is
@@ -454,43 +453,42 @@ namespace Software_Spot_Monitor
                         case 0xf1:
                             if (Param2 != 0xffffffff)
                             {
-                                BufferData data5 = new BufferData();
-                                Bitmap bitmap3 = new Bitmap(10, 10);
-                                for (int i = 0; i < bitmap3.Height; i++)
+                                BufferData blank = new BufferData();
+                                Bitmap bitmap = new Bitmap(10, 10);
+                                for (int i = 0; i < bitmap.Height; i++)
                                 {
-                                    for (int j = 0; j < bitmap3.Width; j++)
+                                    for (int j = 0; j < bitmap.Width; j++)
                                     {
-                                        bitmap3.SetPixel(i, j, Color.Black);
+                                        bitmap.SetPixel(i, j, Color.Black);
                                     }
                                 }
-                                byte[] buffer2 = null;
-                                DateTime time2 = DateTime.Now;
-                                ImageConverter converter2 = new ImageConverter();
-                                buffer2 = (byte[])converter2.ConvertTo(bitmap3, typeof(byte[]));
-                                bitmap3.Dispose();
+                                DateTime time = DateTime.Now;
+                                ImageConverter converter = new ImageConverter();
+                                byte[] buffer = (byte[])converter.ConvertTo(bitmap, typeof(byte[]));
+                                bitmap.Dispose();
                                 // Width and height of 0 are passed along with the encoded image
                                 // bytes.
-                                data5.width = 0;
-                                data5.height = 0;
-                                data5.buffer = buffer2;
-                                data5.bufferSize = buffer2.Length;
-                                data5.bufferTime = time2;
-                                data5.desc = "";
+                                blank.width = 0;
+                                blank.height = 0;
+                                blank.buffer = buffer;
+                                blank.bufferSize = buffer.Length;
+                                blank.bufferTime = time;
+                                blank.desc = "";
                                 for (int x = 0; x < this.apiData.DvrSiteInfo.nCameraCount; x++)
                                 {
                                     if (((long)Param2 & (1 << x)) == 0L)
                                     {
                                         if ((this.primaryDisplay != null) && this.primaryDisplay.enabled)
                                         {
-                                            this.primaryDisplay.drawArea.PushData(hndDVR, x + 1, data5);
+                                            this.primaryDisplay.drawArea.PushData(hndDVR, x + 1, blank);
                                         }
                                         if ((this.secondaryDisplay != null) && this.secondaryDisplay.enabled)
                                         {
-                                            this.secondaryDisplay.drawArea.PushData(hndDVR, x + 1, data5);
+                                            this.secondaryDisplay.drawArea.PushData(hndDVR, x + 1, blank);
                                         }
                                         if ((this.tertiaryDisplay != null) && this.tertiaryDisplay.enabled)
                                         {
-                                            this.tertiaryDisplay.drawArea.PushData(hndDVR, x + 1, data5);
+                                            this.tertiaryDisplay.drawArea.PushData(hndDVR, x + 1, blank);
                                         }
                                     }
                                 }
@@ -500,7 +498,7 @@ namespace Software_Spot_Monitor
                         // Event 0xf6 with value 2 marks the link as lost. The connection thread
                         // then reconnects on its next pass.
                         case 0xf6:
-                            switch (num14)
+                            switch (eventValue)
                             {
                                 case 2:
                                     this.apiData.isConnected = false;
@@ -599,18 +597,18 @@ namespace Software_Spot_Monitor
                 // n-33 of liveMaskEx. For example, camera 35 sets bit 2 of liveMaskEx. Entries
                 // containing "." are files and are skipped. A non-numeric entry throws and aborts
                 // the rest of the method.
-                foreach (string[] strArray2 in display.config.seqPanes)
+                foreach (string[] pane in display.config.seqPanes)
                 {
-                    foreach (string str in strArray2[2].Split(new char[] { ',' }))
+                    foreach (string source in pane[2].Split(new char[] { ',' }))
                     {
-                        if (!str.Contains("."))
+                        if (!source.Contains("."))
                         {
-                            if (Convert.ToInt32(str) < 33)
+                            if (Convert.ToInt32(source) < 33)
                             {
-                                this.liveMask |= 1 << (Convert.ToInt32(str) - 1);
+                                this.liveMask |= 1 << (Convert.ToInt32(source) - 1);
                                 continue;
                             }
-                            this.liveMaskEx |= 1 << (Convert.ToInt32(str) - 33);
+                            this.liveMaskEx |= 1 << (Convert.ToInt32(source) - 33);
                         }
                     }
                 }
@@ -802,18 +800,18 @@ namespace Software_Spot_Monitor
                         }
                         break;
                 }
-                foreach (string[] strArray2 in config.seqPanes)
+                foreach (string[] pane in config.seqPanes)
                 {
-                    foreach (string str in strArray2[2].Split(new char[] { ',' }))
+                    foreach (string source in pane[2].Split(new char[] { ',' }))
                     {
-                        if (!str.Contains("."))
+                        if (!source.Contains("."))
                         {
-                            if (Convert.ToInt32(str) < 33)
+                            if (Convert.ToInt32(source) < 33)
                             {
-                                this.liveMask |= 1 << (Convert.ToInt32(str) - 1);
+                                this.liveMask |= 1 << (Convert.ToInt32(source) - 1);
                                 continue;
                             }
-                            this.liveMaskEx |= 1 << (Convert.ToInt32(str) - 33);
+                            this.liveMaskEx |= 1 << (Convert.ToInt32(source) - 33);
                         }
                     }
                 }
@@ -838,10 +836,9 @@ namespace Software_Spot_Monitor
         /// </summary>
         private void CreateDivision(VideoDisplay display, int index)
         {
-            string[] strArray = new string[3];
-            strArray = (string[])display.config.seqPanes[index];
+            string[] pane = (string[])display.config.seqPanes[index];
             // An unknown layout name leaves the previous division in place.
-            switch (strArray[0])
+            switch (pane[0])
             {
                 case "Single Camera":
                     display.drawArea.Division = DivDrawArea.DivType.Div1;
@@ -871,33 +868,32 @@ namespace Software_Spot_Monitor
                     display.drawArea.Division = DivDrawArea.DivType.Div13;
                     break;
             }
-            int index2 = 1;
+            int area = 1;
             Array.Resize(ref display.camerasToDecode, 0);
-            foreach (string str in strArray[2].Split(new char[] { ',' }))
+            foreach (string source in pane[2].Split(new char[] { ',' }))
             {
-                if (!str.Contains("."))
+                if (!source.Contains("."))
                 {
-                    display.drawArea.MapChannelToArea(index2, this.apiData.DvrHandle, Convert.ToInt32(str));
+                    display.drawArea.MapChannelToArea(area, this.apiData.DvrHandle, Convert.ToInt32(source));
                     Array.Resize(ref display.camerasToDecode, display.camerasToDecode.Length + 1);
-                    display.camerasToDecode[display.camerasToDecode.Length - 1] = str;
+                    display.camerasToDecode[display.camerasToDecode.Length - 1] = source;
                 }
-                else if (str.Contains("|"))
+                else if (source.Contains("|"))
                 {
-                    string[] strArray3 = str.Split(new char[] { '|' });
-                    display.drawArea.PlayAVIData(index2, Path.Combine(this.filePath, strArray3[0]), Convert.ToBoolean(strArray3[1]));
+                    string[] parts = source.Split(new char[] { '|' });
+                    display.drawArea.PlayAVIData(area, Path.Combine(this.filePath, parts[0]), Convert.ToBoolean(parts[1]));
                 }
-                else if (Path.GetExtension(str).ToLower() == ".avi")
+                else if (Path.GetExtension(source).ToLower() == ".avi")
                 {
-                    display.drawArea.PlayAVIData(index2, Path.Combine(this.filePath, str), false);
+                    display.drawArea.PlayAVIData(area, Path.Combine(this.filePath, source), false);
                 }
                 else
                 {
-                    Bitmap bitmap = new Bitmap(Path.Combine(this.filePath, str));
+                    Bitmap bitmap = new Bitmap(Path.Combine(this.filePath, source));
                     BufferData data = new BufferData();
-                    byte[] buffer = null;
                     DateTime time = DateTime.Now;
                     ImageConverter converter = new ImageConverter();
-                    buffer = (byte[])converter.ConvertTo(bitmap, typeof(byte[]));
+                    byte[] buffer = (byte[])converter.ConvertTo(bitmap, typeof(byte[]));
                     data.width = bitmap.Width;
                     data.height = bitmap.Height;
                     bitmap.Dispose();
@@ -907,10 +903,10 @@ namespace Software_Spot_Monitor
                     data.desc = "file";
                     // Channel 0 detaches the area from live video before the still image is
                     // pushed.
-                    display.drawArea.MapChannelToArea(index2, 0, 0);
-                    display.drawArea.PushImageData(index2, data);
+                    display.drawArea.MapChannelToArea(area, 0, 0);
+                    display.drawArea.PushImageData(area, data);
                 }
-                index2++;
+                area++;
             }
         }
 
@@ -923,16 +919,15 @@ namespace Software_Spot_Monitor
         {
             VideoDisplay display = (VideoDisplay)displayConfig;
             int index = 0;
-            int num2 = 0;
+            int secondsLeft = 0;
             while (display.config.seqEnabled)
             {
                 try
                 {
-                    if (num2 == 0)
+                    if (secondsLeft == 0)
                     {
-                        string[] strArray = new string[3];
-                        strArray = (string[])display.config.seqPanes[index];
-                        num2 = Convert.ToInt32(strArray[1]);
+                        string[] pane = (string[])display.config.seqPanes[index];
+                        secondsLeft = Convert.ToInt32(pane[1]);
                         this.CreateDivision(display, index);
                         index++;
                     }
@@ -941,9 +936,9 @@ namespace Software_Spot_Monitor
                         return;
                     }
                     Thread.Sleep(1000);
-                    if (num2 > 0)
+                    if (secondsLeft > 0)
                     {
-                        num2--;
+                        secondsLeft--;
                     }
                     if (index >= display.config.seqPanes.Count)
                     {
