@@ -136,12 +136,12 @@ namespace Software_Spot_Monitor.Video
             if (this.callbackRoutine != null)
             {
                 // One BufferData is reused: the callback refills it by reference on every pass.
-                BufferData data2 = new BufferData();
+                BufferData frame = new BufferData();
                 // The callback decides the lifetime. Each true return yields one frame to paint,
                 // and the first false ends the loop and the routine.
-                while (this.callbackRoutine(this.DrawAreaID, ref data2))
+                while (this.callbackRoutine(this.DrawAreaID, ref frame))
                 {
-                    this.drawArea.DrawImage(data2.buffer, data2.bufferSize, data2.width, data2.height, data2.bufferTime, data2.desc);
+                    this.drawArea.DrawImage(frame.buffer, frame.bufferSize, frame.width, frame.height, frame.bufferTime, frame.desc);
                 }
             }
         }
