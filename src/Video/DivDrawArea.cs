@@ -131,9 +131,12 @@ namespace Software_Spot_Monitor.Video
             }
         }
 
+        /// <summary>
+        /// Shows a still image in an area. The caller detaches the area first, which stops its
+        /// player.
+        /// </summary>
         public void PushImageData(int area, BufferData data)
         {
-            this.StopPlayer(this.areas[area - 1]);
             this.Wait(area - 1, data);
         }
 
