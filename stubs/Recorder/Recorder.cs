@@ -68,8 +68,9 @@ internal static class Recorder
                         string[] command = reader.ReadString().Split(' ');
                         if (command[0] == "MASK")
                         {
-                            masks[int.Parse(command[1])] = uint.Parse(command[2]);
-                            Console.WriteLine("Live mask " + command[1] + " = 0x" + masks[int.Parse(command[1])].ToString("x8"));
+                            uint mask = uint.Parse(command[2]);
+                            masks[int.Parse(command[1])] = mask;
+                            Console.WriteLine("Live mask " + command[1] + " = 0x" + mask.ToString("x8"));
                         }
                         live |= command[0] == "LIVE";
                         if (live)
